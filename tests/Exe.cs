@@ -9,18 +9,10 @@ using Xunit;
 
 // Runs the built programs as a user does (mono, MONO_IOMAP=all, a HOME of their own) and
 // answers their dialogs with xdotool; reaches their private static members by reflection.
+// The runner itself has a HOME of its own too (README), for the registry and log of those calls.
 static class Exe
 {
     static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-
-    // The registry and the log of calls made in this process go to a HOME of its own.
-    public static readonly string Home = SetHome();
-    static string SetHome()
-    {
-        string home = TempDir();
-        Environment.SetEnvironmentVariable("HOME", home);
-        return home;
-    }
 
     public static string TempDir()
     {

@@ -57,8 +57,10 @@ static class Program
     static void Main(string[] args)
     {
         Application.EnableVisualStyles();
-        UninstallGuarded();
-        return;
+        if (IsUninstallRequest(args)) { UninstallGuarded(); return; }
+        // Any exception from Run is logged with its full text and shown to the user.
+        try { Run(); }
+        catch (Exception ex) { Log("EXCEPTION: " + ex); MessageBox.Show(ex.Message, TITLE, MessageBoxButtons.OK, MessageBoxIcon.Error); }
     }
     static bool IsUninstallRequest(string[] args)
     {

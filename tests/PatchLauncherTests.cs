@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -7,6 +6,7 @@ using Xunit;
 public class PatchLauncherTests
 {
     const string Exe2 = "PatchLauncher.exe";
+    const string RegKey = "Software\\GamePatch\\KeibiT_CN";
     const string EngineKey = "Software\\インターハート\\職務日誌";
 
     static object Call(string method, params object[] args)
@@ -20,15 +20,66 @@ public class PatchLauncherTests
             .Select(f => f + "=" + File.ReadAllText(f)).ToArray();
     }
 
+    static string GameFolder()
+    {
+        string game = Exe.TempDir(), data = Path.Combine(game, "data");
+        Directory.CreateDirectory(data);
+        for (int i = 2; i < 22; i++) File.WriteAllText(Path.Combine(data, i + ".fpk"), "");
+        File.WriteAllText(Path.Combine(data, "DATA.fpk"), "original data");
+        File.WriteAllText(Path.Combine(data, "Sysbmp.fpk"), "");
+        File.WriteAllText(Path.Combine(game, "SETUP.EXE"), "");
+        Exe.CopyTo(game, "KeibiT.exe");
+        Exe.CopyTo(game, Exe2);
+        return game;
+    }
+
+    static string Read(string game, string rel)
+    {
+        return File.ReadAllText(Path.Combine(game, rel));
+    }
+
+    [Fact]
+    public void FirstLaunchInstallsThePayloadAndStartsTheGame()
+    {
+        string game = GameFolder();
+
+        Exe.Finish(Exe.Start(game, Exe2, Exe.TempDir()));
+
+        Assert.Equal("started in " + game + "\n", Exe.WaitFor(Path.Combine(game, "started.txt")));
+        Assert.Equal("original data", Read(game, "data/DATA.fpk.orig"));
+        Assert.Equal("", Read(game, "data/DATA.fpk") + Read(game, "DDraw.dll") + Read(game, "ddraw.ini"));
+        Assert.True(File.Exists(Path.Combine(game, "KeibiT.exe.orig")));
+        Assert.True(File.Exists(Path.Combine(game, "_installer_backup/SETUP.EXE")));
+        Assert.False(File.Exists(Path.Combine(game, "SETUP.EXE")));
+    }
+
+    [Fact]
+    public void LaterLaunchesOnlyStartTheGameFoundHereOrThroughCNDir()
+    {
+        string home = Exe.TempDir(), game = GameFolder(), other = Exe.TempDir();
+        string started = Path.Combine(game, "started.txt"), ddraw = Path.Combine(game, "DDraw.dll");
+        Exe.Finish(Exe.Start(game, Exe2, home));
+        Exe.WaitFor(started);
+        File.Delete(started);
+        File.Delete(ddraw);
+
+        Exe.Finish(Exe.Start(game, Exe2, home));
+        Assert.Equal("started in " + game + "\n", Exe.WaitFor(started));
+        File.Delete(started);
+
+        Exe.CopyTo(other, Exe2);
+        Exe.Finish(Exe.Start(other, Exe2, home));
+        Assert.Equal("started in " + game + "\n", Exe.WaitFor(started));
+        Assert.False(File.Exists(ddraw));
+    }
+
     [Fact]
     public void UninstallRestoresTheBackupsAndASecondOneFindsNothing()
     {
-        string home = Exe.TempDir(), game = Exe.TempDir(), data = Path.Combine(game, "data");
-        Directory.CreateDirectory(data);
-        File.WriteAllText(Path.Combine(game, "KeibiT.exe"), "cn exe");
+        string home = Exe.TempDir(), game = GameFolder();
         File.WriteAllText(Path.Combine(game, "KeibiT.exe.orig"), "original exe");
-        File.WriteAllText(Path.Combine(data, "DATA.fpk"), "cn data");
-        File.WriteAllText(Path.Combine(data, "DATA.fpk.orig"), "original data");
+        File.WriteAllText(Path.Combine(game, "data/DATA.fpk.orig"), "original data");
+        File.WriteAllText(Path.Combine(game, "data/DATA.fpk"), "cn data");
         File.WriteAllText(Path.Combine(game, "DDraw.dll"), "");
         File.WriteAllText(Path.Combine(game, "ddraw.ini"), "");
         Exe.CopyTo(game, Exe2, "卸载.exe");
@@ -38,12 +89,11 @@ public class PatchLauncherTests
         Exe.Click("OK");
         Exe.Finish(p);
 
-        Assert.Equal(new[] { "KeibiT.exe", "卸载.exe" }, Directory.GetFiles(game).Select(Path.GetFileName).OrderBy(f => f));
-        Assert.Equal("original exe", File.ReadAllText(Path.Combine(game, "KeibiT.exe")));
-        Assert.Equal(new[] { "DATA.fpk" }, Directory.GetFiles(data).Select(Path.GetFileName));
-        Assert.Equal("original data", File.ReadAllText(Path.Combine(data, "DATA.fpk")));
+        Assert.Equal(new[] { "KeibiT.exe", Exe2, "SETUP.EXE", "卸载.exe" }, Directory.GetFiles(game).Select(Path.GetFileName).OrderBy(f => f));
+        Assert.Equal("original exe", Read(game, "KeibiT.exe"));
+        Assert.Equal("original data", Read(game, "data/DATA.fpk"));
+        Assert.Equal(22, Directory.GetFiles(Path.Combine(game, "data")).Length);
 
-        Exe.CopyTo(game, Exe2);
         string[] before = Snapshot(game);
         p = Exe.Start(game, Exe2, home, "-uninstall");
         Exe.Click("Yes");
@@ -51,9 +101,45 @@ public class PatchLauncherTests
         Exe.Finish(p);
 
         Assert.Equal(before, Snapshot(game));
-        string log = File.ReadAllText(Path.Combine(home, ".local/share/GamePatch/launcher.log"));
+        string log = Read(home, ".local/share/GamePatch/launcher.log");
         Assert.Contains("uninstalled ok=4 fail=0", log);
         Assert.Contains("uninstalled ok=0 fail=0", log);
+    }
+
+    [Fact]
+    public void NeedInstallUntilTheDataIsCompleteAndCNVerMatches()
+    {
+        string game = GameFolder(), fpk = Path.Combine(game, "data/2.fpk");
+        SetCNVer("cn-1.0");
+        Assert.False((bool)Call("NeedInstall", game));
+
+        File.Delete(fpk);
+        Assert.True((bool)Call("NeedInstall", game));
+        File.WriteAllText(fpk, "");
+
+        SetCNVer("cn-0.9");
+        Assert.True((bool)Call("NeedInstall", game));
+        Registry.CurrentUser.DeleteSubKeyTree(RegKey);
+        Assert.True((bool)Call("NeedInstall", game));
+    }
+
+    static void SetCNVer(string ver)
+    {
+        using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegKey))
+            k.SetValue("CNVer", ver);
+    }
+
+    [Fact]
+    public void BackupOrigKeepsTheFirstBackupOfListedFilesOnly()
+    {
+        string game = GameFolder();
+        Call("BackupOrig", game, "data\\DATA.fpk");
+        File.WriteAllText(Path.Combine(game, "data/DATA.fpk"), "cn data");
+        Call("BackupOrig", game, "data\\DATA.fpk");
+        Assert.Equal("original data", Read(game, "data/DATA.fpk.orig"));
+
+        Call("BackupOrig", game, "data\\2.fpk");
+        Assert.False(File.Exists(Path.Combine(game, "data/2.fpk.orig")));
     }
 
     [Fact]

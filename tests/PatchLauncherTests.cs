@@ -94,8 +94,9 @@ public class PatchLauncherTests
         Assert.Equal("original data", Read(game, "data/DATA.fpk"));
         Assert.Equal(22, Directory.GetFiles(Path.Combine(game, "data")).Length);
 
+        Exe.CopyTo(game, Exe2, "UnInstall.exe");
         string[] before = Snapshot(game);
-        p = Exe.Start(game, Exe2, home, "-uninstall");
+        p = Exe.Start(game, "UnInstall.exe", home);
         Exe.Click("Yes");
         Exe.Click("OK");
         Exe.Finish(p);
@@ -170,7 +171,7 @@ public class PatchLauncherTests
         foreach (int ret in new[] { 1, 0, -1, 1 })
         {
             counts[0] = ret;
-            Exe.Call(Exe2, "Program", "Tally", counts);
+            Call("Tally", counts);
         }
         Assert.Equal(new object[] { 1, 2, 1 }, counts);
     }

@@ -11,7 +11,7 @@ public class Pc98LauncherTests
         string dir = Exe.TempDir(), ini = Path.Combine(dir, "np21x64w.ini");
         Exe.CopyTo(dir, "Pc98Launcher.exe");
         Exe.CopyTo(dir, "np21x64w.exe");
-        File.WriteAllLines(ini, new[] { "[NekoProject21]", "pc_model=VX", "hdd1file=old.hdi", "fontfile=f.ttf", "FDD1FILE=a.d88", "keep=1" });
+        File.WriteAllLines(ini, new[] { "[NekoProject21]", "pc_model=VX", "hdd1file=old.hdi", "fontfile=f.ttf", "FDD1FILE=a.d88", "keep=1", "[NP2 tool]", "tool=1" });
         File.WriteAllText(Path.Combine(dir, "a.hdi"), "");
         File.WriteAllText(Path.Combine(dir, "b.hdi"), "");
         string first = Path.GetFileName(Directory.GetFiles(dir, "*.hdi")[0]);
@@ -19,7 +19,7 @@ public class Pc98LauncherTests
         Exe.Finish(Exe.Start(dir, "Pc98Launcher.exe", Exe.TempDir()));
 
         Assert.Equal("started in " + dir + "\nHDD1FILE=" + first + "\n", Exe.WaitFor(Path.Combine(dir, "started.txt")));
-        Assert.Equal(new[] { "[NekoProject21]", "pc_model=VX", "HDD1FILE=" + first, "FDD1FILE=", "keep=1", "use_hdrv=true", "STATSAVE=true", "HDD2FILE=" },
+        Assert.Equal(new[] { "[NekoProject21]", "pc_model=VX", "HDD1FILE=" + first, "FDD1FILE=", "keep=1", "use_hdrv=true", "STATSAVE=true", "HDD2FILE=", "[NP2 tool]", "tool=1" },
                      File.ReadAllLines(ini));
     }
 

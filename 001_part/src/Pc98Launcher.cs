@@ -70,7 +70,16 @@ class Pc98Launcher
                 return;
             }
         }
-        lines.Add(key + "=" + value);
+        // A missing key goes at the end of the [NekoProject21] section, the one the emulator reads.
+        int at = lines.Count;
+        bool main = false;
+        for (int i = 0; i < lines.Count; i++)
+        {
+            if (!lines[i].StartsWith("[")) continue;
+            if (main) { at = i; break; }
+            main = lines[i].Trim().Equals("[NekoProject21]", StringComparison.OrdinalIgnoreCase);
+        }
+        lines.Insert(at, key + "=" + value);
     }
 
     static void RemoveKey(List<string> lines, string key)

@@ -272,10 +272,10 @@ static class Program
         using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\Fonts"))
             k.SetValue(FONT_REG, dst, RegistryValueKind.String);
         AddFontResourceExW(dst, 0, IntPtr.Zero);
-        IntPtr us;
+        IntPtr result;
         // Broadcasts WM_FONTCHANGE to all top-level windows, skipping hung ones and waiting up to
         // 1000 ms, so running programs see the new font.
-        SendMessageTimeout(new IntPtr(0xffff), 0x001D, IntPtr.Zero, IntPtr.Zero, 0x2, 1000, out us);
+        SendMessageTimeout(new IntPtr(0xffff), 0x001D, IntPtr.Zero, IntPtr.Zero, 0x2, 1000, out result);
     }
     static void RegisterFont(string dst)
     {
@@ -289,8 +289,8 @@ static class Program
                 {
                     k.SetValue(FONT_REG, dst, RegistryValueKind.String);
                     AddFontResourceExW(dst, 0, IntPtr.Zero);
-                    IntPtr us;
-                    SendMessageTimeout(new IntPtr(0xffff), 0x001D, IntPtr.Zero, IntPtr.Zero, 0x2, 1000, out us);
+                    IntPtr result;
+                    SendMessageTimeout(new IntPtr(0xffff), 0x001D, IntPtr.Zero, IntPtr.Zero, 0x2, 1000, out result);
                 }
             }
         }

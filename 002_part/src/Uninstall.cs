@@ -619,7 +619,7 @@ class BusyForm : Form
     public void Set(int pct, string text)
     {
         // Clamped because ProgressBar.Value throws outside Minimum..Maximum.
-        bar.Value = Math.Min(100, Math.Max(0, pct));
+        bar.Value = Math.Min(bar.Maximum, Math.Max(bar.Minimum, pct));
         lbl.Text = text;
         // Work runs on the UI thread, so DoEvents lets the form repaint between steps.
         Application.DoEvents();

@@ -5,13 +5,13 @@ using Xunit;
 
 public class PatchLauncherTests
 {
-    const string Exe2 = "PatchLauncher.exe";
+    const string LauncherExe = "PatchLauncher.exe";
     const string RegKey = "Software\\GamePatch\\KeibiT_CN";
     const string EngineKey = "Software\\インターハート\\職務日誌";
 
     static object Call(string method, params object[] args)
     {
-        return Exe.Call(Exe2, "Program", method, args);
+        return Exe.Call(LauncherExe, "Program", method, args);
     }
 
     static string[] Snapshot(string dir)
@@ -29,7 +29,7 @@ public class PatchLauncherTests
         File.WriteAllText(Path.Combine(data, "Sysbmp.fpk"), "");
         File.WriteAllText(Path.Combine(game, "SETUP.EXE"), "");
         Exe.CopyTo(game, "KeibiT.exe");
-        Exe.CopyTo(game, Exe2);
+        Exe.CopyTo(game, LauncherExe);
         return game;
     }
 
@@ -43,7 +43,7 @@ public class PatchLauncherTests
     {
         string game = GameFolder();
 
-        Exe.Finish(Exe.Start(game, Exe2, Exe.TempDir()));
+        Exe.Finish(Exe.Start(game, LauncherExe, Exe.TempDir()));
 
         Assert.Equal("started in " + game + "\n", Exe.WaitFor(Path.Combine(game, "started.txt")));
         Assert.Equal("original data", Read(game, "data/DATA.fpk.orig"));
@@ -58,17 +58,17 @@ public class PatchLauncherTests
     {
         string home = Exe.TempDir(), game = GameFolder(), other = Exe.TempDir();
         string started = Path.Combine(game, "started.txt"), ddraw = Path.Combine(game, "DDraw.dll");
-        Exe.Finish(Exe.Start(game, Exe2, home));
+        Exe.Finish(Exe.Start(game, LauncherExe, home));
         Exe.WaitFor(started);
         File.Delete(started);
         File.Delete(ddraw);
 
-        Exe.Finish(Exe.Start(game, Exe2, home));
+        Exe.Finish(Exe.Start(game, LauncherExe, home));
         Assert.Equal("started in " + game + "\n", Exe.WaitFor(started));
         File.Delete(started);
 
-        Exe.CopyTo(other, Exe2);
-        Exe.Finish(Exe.Start(other, Exe2, home));
+        Exe.CopyTo(other, LauncherExe);
+        Exe.Finish(Exe.Start(other, LauncherExe, home));
         Assert.Equal("started in " + game + "\n", Exe.WaitFor(started));
         Assert.False(File.Exists(ddraw));
     }
@@ -82,19 +82,19 @@ public class PatchLauncherTests
         File.WriteAllText(Path.Combine(game, "data/DATA.fpk"), "cn data");
         File.WriteAllText(Path.Combine(game, "DDraw.dll"), "");
         File.WriteAllText(Path.Combine(game, "ddraw.ini"), "");
-        Exe.CopyTo(game, Exe2, "卸载.exe");
+        Exe.CopyTo(game, LauncherExe, "卸载.exe");
 
         var p = Exe.Start(game, "卸载.exe", home);
         Exe.Click("Yes");
         Exe.Click("OK");
         Exe.Finish(p);
 
-        Assert.Equal(new[] { "KeibiT.exe", Exe2, "SETUP.EXE", "卸载.exe" }, Directory.GetFiles(game).Select(Path.GetFileName).OrderBy(f => f));
+        Assert.Equal(new[] { "KeibiT.exe", LauncherExe, "SETUP.EXE", "卸载.exe" }, Directory.GetFiles(game).Select(Path.GetFileName).OrderBy(f => f));
         Assert.Equal("original exe", Read(game, "KeibiT.exe"));
         Assert.Equal("original data", Read(game, "data/DATA.fpk"));
         Assert.Equal(22, Directory.GetFiles(Path.Combine(game, "data")).Length);
 
-        Exe.CopyTo(game, Exe2, "UnInstall.exe");
+        Exe.CopyTo(game, LauncherExe, "UnInstall.exe");
         string[] before = Snapshot(game);
         p = Exe.Start(game, "UnInstall.exe", home);
         Exe.Click("Yes");
